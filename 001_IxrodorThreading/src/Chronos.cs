@@ -42,7 +42,7 @@ namespace Ixrodor.Threading
 		/// </summary>
 		internal bool WaitInfinity()
 		{
-			return base.WaitOne(Timeout.Infinite, false);
+			return base.WaitOne(Timeout.Infinite);
 		}
 
 		public override bool WaitOne(int millisecondsTimeout, bool exitContext)
@@ -53,7 +53,7 @@ namespace Ixrodor.Threading
 			// may still advance past it.
 			if (millisecondsTimeout < 0) return Chronology.WaitForSignal(this);
 			// Zero is a plain poll of the handle and never touches the virtual clock.
-			if (millisecondsTimeout == 0) return base.WaitOne(0, exitContext);
+			if (millisecondsTimeout == 0) return base.WaitOne(0);
 			return Chronology.WaitForSignal(TimeSpan.FromMilliseconds(millisecondsTimeout), this);
 		}
 
@@ -273,10 +273,21 @@ namespace Ixrodor
 
 		public static void RegisterSelfThread()
 		{
+			lock (workers)
+			{
+				if (!workers.Contains(Thread.CurrentThread))
+				{
+					workers.Add(Thread.CurrentThread);
+				}
+			}
 		}
 
 		public static void UnregisterSelfThread()
 		{
+			lock (workers)
+			{
+				workers.Remove(Thread.CurrentThread);
+			}
 		}
 
 		#region Replacement for Thread
@@ -324,12 +335,25 @@ namespace Ixrodor
 
 		public static void QueueUserWorkItem(WaitCallback callback, Object state)
 		{
-			ThreadPool.QueueUserWorkItem(callback, state);
+			DispatchingUserWorkItem();
+			ThreadPool.QueueUserWorkItem(delegate(Object s)
+			{
+				DispatchedUserWorkItem();
+				try
+				{
+					callback(s);
+				}
+				finally
+				{
+					// An idle pool thread must not hold the clock.
+					UnregisterSelfThread();
+				}
+			}, state);
 		}
 
 		public static void QueueUserWorkItem(WaitCallback callback)
 		{
-			ThreadPool.QueueUserWorkItem(callback);
+			QueueUserWorkItem(callback, null);
 		}
 
 		private static void DispatchingUserWorkItem()

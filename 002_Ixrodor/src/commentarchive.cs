@@ -1,7 +1,6 @@
 namespace Ixrodor {
 	using System;
 	using System.Collections.Generic;
-	using Chronos;
 
 	/// <summary>
 	/// RequestTime is stamped when the archive is constructed, so create it just before sending the

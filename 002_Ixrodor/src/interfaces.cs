@@ -1,6 +1,5 @@
 namespace Ixrodor {
 	using System;
-	using Chronos;
 
 	public abstract class Snapshot {
 		public readonly DateTime Timestamp = Chronos.UtcNow;

@@ -3,7 +3,6 @@ namespace Ixrodor {
 	using System.Threading;
 	using System.ComponentModel.Composition;
 	using System.ComponentModel.Composition.Hosting;
-	using Chronos;
 
 	public abstract class Provider: SnapshotContainer<ProviderSnapshot> {
 		private static readonly Factory factory = new Factory ();

@@ -4,7 +4,6 @@ namespace Ixrodor {
 	using System.ComponentModel.Composition;
 	using System.ComponentModel.Composition.Hosting;
 	using System.IO;
-	using Chronos;
 	using System.Threading;
 
 	public abstract class Service {

@@ -1,0 +1,10 @@
+using System;
+
+namespace Ixrodor
+{
+	public class ChannelManager
+	{
+		/// <summary>The retrieve interval of the channel.</summary>
+		public TimeSpan Duration { get; set; }
+	}
+}
