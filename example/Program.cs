@@ -1,10 +1,11 @@
 using System;
 using System.IO;
+using System.Threading;
 using Ixrodor;
 
 /// <summary>
 /// Usage: no URL lists the boards of every provider; a board URL lists its articles with their
-/// comments per minute; an article URL prints its comments.
+/// comments per minute; an article URL prints its comments as DataScheduler releases them.
 /// </summary>
 static class Program
 {
@@ -47,13 +48,27 @@ static class Program
 			return 0;
 		}
 
+		// The comments read go through DataManager to DataScheduler, which releases each one once
+		// its post time plus the delay has passed.
 		var article = service.GetArticle(adesc.Value);
-		foreach (var comment in article.CreateReader().GetNewComments())
+		var manager = new DataManager(service);
+		using (var scheduler = new DataScheduler(manager))
+		using (var scheduled = new SemaphoreSlim(0))
 		{
-			var contents = service.ExtractCommectContents(article.Key, comment);
-			Console.WriteLine("{0} {1} [{2:u}]", contents.Number, contents.Author, contents.Time);
-			foreach (var line in contents.Body)
-				Console.WriteLine("    {0}", line);
+			scheduler.OnSchedule += message =>
+			{
+				var contents = message.Contents;
+				Console.WriteLine("{0} {1} [{2:u}]", contents.Number, contents.Author, contents.Time);
+				foreach (var line in contents.Body)
+					Console.WriteLine("    {0}", line);
+				scheduled.Release();
+			};
+			Console.WriteLine("Delay: {0}", manager.Query(NetworkQueries.ScheduleDelay, null, null));
+			scheduler.Start();
+			manager.AddArticle(article, false);
+			var comments = article.CreateReader().GetNewComments();
+			for (var i = 0; i < comments.Count; i++)
+				scheduled.Wait();
 		}
 		return 0;
 	}

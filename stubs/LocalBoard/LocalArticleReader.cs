@@ -29,8 +29,9 @@ namespace Ixrodor.LocalBoard {
 		public override void GetNewCommentsImpl<T> (CommentArchiveHandler<T> handler, T state) {
 			var archive = new CommentArchive ();
 			try {
+				// Whole seconds, as a server's Date header gives it.
 				if (serverTime)
-					archive.ServerTime = DateTime.UtcNow;
+					archive.ServerTime = new DateTime (DateTime.UtcNow.Ticks / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond, DateTimeKind.Utc);
 				var lines = read ();
 				var first = returned == 0 ? CommentType.FirstRetrieve : 0;
 				for (var number = returned + 1; number < lines.Length; number++) {

@@ -21,6 +21,13 @@ namespace Ixrodor.LocalBoard {
 			get { return "localhost"; }
 		}
 
+		/// <summary>
+		/// Comments are read from files, with no network lag to learn a delay from.
+		/// </summary>
+		public override bool NeedScheduling {
+			get { return false; }
+		}
+
 		internal static string Root {
 			get { return Path.GetFullPath (Environment.GetEnvironmentVariable ("LOCALBOARD_ROOT") ?? "boards"); }
 		}
