@@ -32,9 +32,9 @@ namespace Ixrodor.LocalBoard {
 			var path = LocalService.ArticlePath (desc);
 			var fields = new[] { author, mail, LocalService.FormatTime (DateTime.UtcNow) }.Concat (body);
 			lock (LocalService.FileLock) {
-				var lines = File.ReadAllLines (path);
+				var number = LocalService.ReadLines (path).Length;
 				File.AppendAllLines (path, new[] { string.Join ("\t", fields) });
-				return lines.Length.ToString ();
+				return number.ToString ();
 			}
 		}
 	}
