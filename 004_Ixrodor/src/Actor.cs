@@ -77,10 +77,12 @@ namespace Ixrodor {
 
             try {
                 try {
-                    // A false return skips Engage and FinishProcessing, but the outer finally
-                    // still marks the thread finished and releases waiters.
-                    if(!BeginProcessing())
+                    // A false return skips Engage and FinishProcessing and is kept as the startup
+                    // error; the outer finally still marks the thread finished and releases waiters.
+                    if(!BeginProcessing()) {
+                        lastException = new InvalidOperationException(Name + ".BeginProcessing returned false");
                         return;
+                    }
                 } catch(Exception ex) {
                     Console.WriteLine("{1}.BeginProcessing Occured An Exception: {0}", ex, Name);
                     lastException = ex;

@@ -38,11 +38,12 @@ namespace Ixrodor.Tests
 			public readonly Queue<string> Source = new Queue<string>(new[] { "x", "y" });
 			public readonly List<string> Dispatched = new List<string>();
 			public Exception StartupError;
+			public bool Refused;
 
 			protected override bool BeginProcessing()
 			{
 				if (StartupError != null) throw StartupError;
-				return true;
+				return !Refused;
 			}
 
 			protected override string RetrievePacket()
@@ -106,6 +107,11 @@ namespace Ixrodor.Tests
 			producer.Start();
 			Assert.Same(error, producer.WaitForEngage());
 			Assert.Empty(producer.Dispatched);
+
+			var refused = new Reader { Refused = true };
+			refused.Start();
+			Assert.NotNull(refused.WaitForEngage());
+			Assert.Empty(refused.Dispatched);
 		}
 
 		[Fact]
