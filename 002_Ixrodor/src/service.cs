@@ -141,13 +141,12 @@ namespace Ixrodor {
 				var board = this.FindBoard (desc.Key);
 				if (board != null && result != null)
 					board.ProcessMenu (result);
-				handler (new ArticleMenu (t0, t1, srv, result), error);
+				handler (result == null ? new ArticleMenu (t0, t1) : new ArticleMenu (t0, t1, srv, result), error);
 			});
 		}
 
 		/// <summary>
-		/// Errors are dropped here; a failed fetch just returns whatever menu the callback
-		/// produced, which may be null.
+		/// Waits for the callback and rethrows its error, as the other synchronous forms do.
 		/// </summary>
 		public ArticleMenu CreateArticleMenu (BoardDesc desc) {
 			ArticleMenu menu = null;
@@ -160,6 +159,8 @@ namespace Ixrodor {
 				});
 				signal.WaitOne ();
 			}
+			if (err != null)
+				throw err;
 			return menu;
 		}
 

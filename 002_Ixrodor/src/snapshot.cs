@@ -98,11 +98,11 @@ namespace Ixrodor {
 		}
 
 		public void CreateSnapshot (SnapshotHandler<T> handler) {
-			// The error passed to the callback is ignored; the result is stored and forwarded with
-			// a null error even when it came from a failure.
+			// A result that came with an error is not stored, and the error is forwarded.
 			CreateSnapshotImpl ((result, ex) => {
-				snapshots.AddSnapshot (result);
-				handler (result, null);
+				if (ex == null)
+					snapshots.AddSnapshot (result);
+				handler (result, ex);
 			});
 		}
 

@@ -116,6 +116,14 @@ namespace Ixrodor.Tests
 				board.CreateSnapshot();
 			Assert.Equal(12, updates);
 			Assert.Equal(10, board.SnapshotCount);
+
+			// A failed fetch reaches the callback as its error and is not kept as a snapshot.
+			var missing = GetBoard("missing");
+			Exception error = null;
+			missing.CreateSnapshot((result, e) => error = e);
+			Assert.IsType<DirectoryNotFoundException>(error);
+			Assert.Throws<DirectoryNotFoundException>(() => missing.CreateSnapshot());
+			Assert.False(missing.HasSnapshot);
 		}
 
 		[Fact]
