@@ -189,6 +189,8 @@ namespace Ixrodor
             var newArrived = false;
             var changeArrived = false;
             var lastNumUpdated = false;
+            var newComments = new List<Comment>();
+            var changedComments = new List<Comment>();
 
             var isOverflow = false;
 
@@ -202,18 +204,23 @@ namespace Ixrodor
 
                     if (comments.TryGetValue(num, out oldOne))
                     {
-                        newArrived = false;
-                        changeArrived = (newOne != oldOne);
-                        lastNumUpdated = false;
+                        if (newOne != oldOne)
+                        {
+                            changeArrived = true;
+                            changedComments.Add(newOne);
+                        }
                     }
                     else
                     {
                         comments[num] = newOne;
+                        newComments.Add(newOne);
 
                         newArrived = true;
-                        changeArrived = false;
-                        lastNumUpdated = (num > this.lastCommentNum);
-                        if (lastNumUpdated) { this.lastCommentNum = num; }
+                        if (num > this.lastCommentNum)
+                        {
+                            lastNumUpdated = true;
+                            this.lastCommentNum = num;
+                        }
                     }
 
                     if (newOne.Type.IsEndOfArticle())
@@ -229,7 +236,7 @@ namespace Ixrodor
 
                 if (h != null)
                 {
-                    foreach (var comment in archive)
+                    foreach (var comment in newComments)
                     {
                         h(this, comment);
                     }
@@ -247,7 +254,7 @@ namespace Ixrodor
 
                 if (h != null)
                 {
-                    foreach (var comment in archive)
+                    foreach (var comment in changedComments)
                     {
                         h(this, comment);
                     }

@@ -210,17 +210,20 @@ namespace Ixrodor.Tests
 			var url = Write("change", "a", "Title", Line("al", T0, "one"));
 			var article = GetArticle(url);
 			var events = new List<string>();
+			article.OnNewCommentArrived += (a, c) => events.Add("new " + c.Body[0]);
 			article.OnDifferentCommentArrived += (a, c) => events.Add("different " + c.Body[0]);
 			article.OnOverflowed += a => events.Add("overflowed");
 			article.OnTerminated += a => events.Add("terminated");
 			var reader = article.CreateReader();
 			reader.GetNewComments();
 
-			Write("change", "a", "Title", Line("al", T0, "edited"));
+			// Each event goes to the comments it is about, whatever the batch's last comment is.
+			Write("change", "a", "Title", Line("al", T0, "edited"), Line("bo", T0, "two"));
 			reader.Reset();
 			reader.GetNewComments();
-			article.RegisterComment(new Comment(2, T0, new[] { "over" }, null, CommentType.Generated | CommentType.EndOfArticle));
-			Assert.Equal(new[] { "different edited", "overflowed", "terminated" }, events);
+			Assert.True(article.RegisterComment(new[] { new Comment(3, T0, new[] { "three" }, null, CommentType.Written), article.FindComment(1) }));
+			article.RegisterComment(new Comment(4, T0, new[] { "over" }, null, CommentType.Generated | CommentType.EndOfArticle));
+			Assert.Equal(new[] { "new one", "new two", "different edited", "new three", "new over", "overflowed", "terminated" }, events);
 			Assert.True(article.IsOverflow && article.IsTerminated);
 		}
 
