@@ -69,8 +69,11 @@ namespace Ixrodor.Threading
 			lock (signals)
 			{
 				// ProgressTime removes an entry before setting it, so true means the wait ended
-				// before its virtual timeout and false means it timed out.
-				return signals.Remove(waitingEvent);
+				// before its virtual timeout and false means it timed out. A timeout ends the wait
+				// by setting the handle, so a manual-reset handle is reset again.
+				if (signals.Remove(waitingEvent)) return true;
+				if (signal.Mode == EventResetMode.ManualReset) signal.Reset();
+				return false;
 			}
 		}
 

@@ -31,9 +31,12 @@ namespace Ixrodor.Threading
 
 	public class EventWaitHandleEx : EventWaitHandle
 	{
+		internal readonly EventResetMode Mode;
+
 		public EventWaitHandleEx(bool initialState, EventResetMode mode)
 			: base(initialState, mode)
 		{
+			Mode = mode;
 		}
 
 		/// <summary>

@@ -61,6 +61,9 @@ namespace Ixrodor.Tests
 				Assert.True(progress.Join(TimeSpan.FromSeconds(20)));
 				Assert.True(fiveWaiter.Join(TimeSpan.FromSeconds(5)));
 				Assert.False(fiveResult);
+				// The timeout must not leave the waiter's own manual-reset handle signaled.
+				Run(() => fiveResult = five.WaitOne(0)).Join();
+				Assert.False(fiveResult);
 			}
 			finally
 			{
