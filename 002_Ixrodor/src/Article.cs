@@ -186,8 +186,6 @@ namespace Ixrodor
         }
         public bool RegisterComment(IEnumerable<Comment> archive)
         {
-            var newArrived = false;
-            var changeArrived = false;
             var lastNumUpdated = false;
             var newComments = new List<Comment>();
             var changedComments = new List<Comment>();
@@ -204,18 +202,13 @@ namespace Ixrodor
 
                     if (comments.TryGetValue(num, out oldOne))
                     {
-                        if (newOne != oldOne)
-                        {
-                            changeArrived = true;
-                            changedComments.Add(newOne);
-                        }
+                        if (newOne != oldOne) { changedComments.Add(newOne); }
                     }
                     else
                     {
                         comments[num] = newOne;
                         newComments.Add(newOne);
 
-                        newArrived = true;
                         if (num > this.lastCommentNum)
                         {
                             lastNumUpdated = true;
@@ -229,6 +222,9 @@ namespace Ixrodor
                     }
                 }
             }
+
+            var newArrived = (newComments.Count > 0);
+            var changeArrived = (changedComments.Count > 0);
 
             if (newArrived)
             {
