@@ -174,7 +174,7 @@ namespace Ixrodor
 
 		public void SetIntervalModeToDynamic()
 		{
-			interval = new OptimalIntervalImpl1();
+			interval = new DynamicInterval();
 			ManualDelay = false;
 			// Wakes the posting thread so a waiting item is timed again against the new delay.
 			signalReceive.Set();
@@ -186,7 +186,7 @@ namespace Ixrodor
 			if ( interval.TotalMinutes < 0 ) {
 				throw new ArgumentOutOfRangeException();
 			}
-			this.interval = new OptimalIntervalImpl3( interval );
+			this.interval = new ConstantInterval( interval );
 			ManualDelay = true;
 			signalReceive.Set();
 		}
@@ -287,11 +287,11 @@ namespace Ixrodor
 		}
 	}
 
-	class OptimalIntervalImpl3 : OptimalInterval
+	class ConstantInterval : OptimalInterval
 	{
 		private readonly TimeSpan interval;
 
-		public OptimalIntervalImpl3( TimeSpan interval )
+		public ConstantInterval( TimeSpan interval )
 		{
 			this.interval = interval;
 		}
@@ -307,7 +307,7 @@ namespace Ixrodor
 		}
 	}
 
-	class OptimalIntervalImpl2 : OptimalInterval
+	class WindowMaximumInterval : OptimalInterval
 	{
 		private static readonly TimeSpan LOG_DURATION = TimeSpan.FromSeconds( 30 );
 		private const int LOG_LENGTH = 3;
@@ -316,7 +316,7 @@ namespace Ixrodor
 		private readonly TimeSpan[] maxdelay = new TimeSpan[ LOG_LENGTH ];
 		private DateTime starttime = Chronos.UtcNow;
 
-		public OptimalIntervalImpl2()
+		public WindowMaximumInterval()
 		{
 		}
 
@@ -361,7 +361,7 @@ namespace Ixrodor
 		}
 	}
 
-	class OptimalIntervalImpl1 : OptimalInterval
+	class DynamicInterval : OptimalInterval
 	{
 		private static readonly TimeSpan MaxDelay = TimeSpan.FromSeconds( 20 );
 		private static readonly TimeSpan MinDelay = TimeSpan.FromSeconds( 1 );
@@ -373,7 +373,7 @@ namespace Ixrodor
 
 		private readonly double[] maxdelaylog = new double[ 4 ];
 
-		public OptimalIntervalImpl1()
+		public DynamicInterval()
 		{
 			// 最初は8秒待つ
 			maxdelaylog[ 0 ] = 8;
