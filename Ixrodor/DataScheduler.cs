@@ -43,7 +43,7 @@ namespace Ixrodor
 			this.manager.OnSupressComment += new DataManager.CommentHandler( manager_OnSupressComment );
 			// The reply is the delay followed by "M" for a fixed delay or "A" for a learned one,
 			// for example "00:00:02/M".
-			this.manager.RegisterQueryHandler( NetworkQueries.ScheduleDelay, delegate( DataManager a, string e, string x, string[] y ) {
+			this.manager.RegisterQueryHandler( NetworkQueries.ScheduleDelay, delegate( DataManager sender, string query, string source, string[] args ) {
 				return string.Format( "{0}/{1}", CurrentDelay, ( ManualDelay ? "M" : "A" ) );
 			} );
 
@@ -80,7 +80,7 @@ namespace Ixrodor
 			}
 		}
 
-		private void FireUpdateDelayPerp()
+		private void FireUpdateDelayPrep()
 		{
 			if ( OnUpdateDelayPrep != null ) {
 				OnUpdateDelayPrep( this, CurrentDelay );
@@ -447,17 +447,17 @@ namespace Ixrodor
 		private void UpdateInterval()
 		{
 			// Unset zero entries are skipped and each entry is capped at 30 seconds.
-			double[] delaList = ( from d in maxdelaylog where d > 0 select Math.Min( d, 30.0 ) ).ToArray();
+			double[] delayList = ( from d in maxdelaylog where d > 0 select Math.Min( d, 30.0 ) ).ToArray();
 			double delay = 0;
 			int n = 1;
 
 			// Newer samples weigh more: with entries 12, 8 the result is (12*2 + 8*1) / 3 = 10.67
 			// s, then clamped to 1 to 20 seconds.
-			foreach ( var p in delaList.Reverse() ) {
+			foreach ( var p in delayList.Reverse() ) {
 				delay += p * n;
 				n++;
 			}
-			delay = delay / ( delaList.Length * ( delaList.Length + 1 ) / 2 );
+			delay = delay / ( delayList.Length * ( delayList.Length + 1 ) / 2 );
 			TimeSpan ts = TimeSpan.FromSeconds( delay );
 			if ( ts < MinDelay ) {
 				ts = MinDelay;
