@@ -5,10 +5,10 @@ namespace Ixrodor {
 	public class ArticleRanking {
 		private readonly List<ArticleInfo> ranking = new List<ArticleInfo> ();
 
-		private readonly List<ArticleInfo> stbl = new List<ArticleInfo> ();
+		private readonly List<ArticleInfo> stable = new List<ArticleInfo> ();
 		private readonly List<ArticleInfo> rise = new List<ArticleInfo> ();
-		private readonly List<ArticleInfo> desc = new List<ArticleInfo> ();
-		private readonly List<ArticleInfo> make = new List<ArticleInfo> ();
+		private readonly List<ArticleInfo> descent = new List<ArticleInfo> ();
+		private readonly List<ArticleInfo> coming = new List<ArticleInfo> ();
 		private readonly List<ArticleInfo> drop = new List<ArticleInfo> ();
 
 		public ArticleRanking () {
@@ -23,7 +23,7 @@ namespace Ixrodor {
 		}
 
 		public ArticleInfo[] StableArticles {
-			get { return stbl.ToArray (); }
+			get { return stable.ToArray (); }
 		}
 
 		public ArticleInfo[] RisingArticles {
@@ -34,14 +34,14 @@ namespace Ixrodor {
 		/// Gets the collection of articles that gone down in the ranking from previous snapshot.
 		/// </summary>
 		public ArticleInfo[] DescentArticles {
-			get { return desc.ToArray (); }
+			get { return descent.ToArray (); }
 		}
 
 		/// <summary>
 		/// Gets the collection of articles that have come up in ranking.
 		/// </summary>
 		public ArticleInfo[] ComingArticles {
-			get { return make.ToArray (); }
+			get { return coming.ToArray (); }
 		}
 
 		/// <summary>
@@ -58,10 +58,10 @@ namespace Ixrodor {
 		public int Update (ArticleInfo[] list) {
 			var sum = 0;
 			var used = new bool[list.Length];
-			stbl.Clear ();
+			stable.Clear ();
 			rise.Clear ();
-			desc.Clear ();
-			make.Clear ();
+			descent.Clear ();
+			coming.Clear ();
 			drop.Clear ();
 			for (var i = 0; i < ranking.Count; i++) {
 				var item = ranking [i];
@@ -83,17 +83,17 @@ namespace Ixrodor {
 					sum++;
 					continue;
 				} else if (j > i) {
-					desc.Add (item);
+					descent.Add (item);
 					sum++;
 					continue;
 				} else {
-					stbl.Add (item);
+					stable.Add (item);
 					continue;
 				}
 			}
 			for (var i = 0; i < list.Length; i++) {
 				if (!used [i]) {
-					make.Add (list [i]);
+					coming.Add (list [i]);
 					sum++;
 				}
 			}
