@@ -135,7 +135,7 @@ namespace Ixrodor
 				return;
 
 			// ToDictionary throws if the menu repeats a key.
-			var nullist = menu.ToDictionary(value => value.Key);
+			var newlist = menu.ToDictionary(value => value.Key);
 			List<ArticleInfo> dropList = null;	// may be notified to OnArticlesDisappeared
 			List<ArticleInfo> appearList = null;	// may be notified to OnNewArticlesAppeared
 			lock (livelist)
@@ -143,7 +143,7 @@ namespace Ixrodor
 				// Iterating a copy allows removal from livelist inside the loop.
 				foreach (var livelink in livelist.ToArray())
 				{
-					if (!nullist.ContainsKey(livelink.Key))
+					if (!newlist.ContainsKey(livelink.Key))
 					{
 						Utility.Add(ref dropList, livelink.Value);
 						livelist.Remove(livelink.Key);
