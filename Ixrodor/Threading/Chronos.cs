@@ -96,7 +96,7 @@ namespace Ixrodor
 		/// Counts work items between dispatch and pickup. While it is above zero the clock holds
 		/// and the idle count is left as it was.
 		/// </summary>
-		private static int dispatchingThread = 0;
+		private static int dispatchingWorkItems = 0;
 		private static Thread ticker = null;
 		private static DateTime until = DateTime.MaxValue;
 		private static volatile bool autoFinalize = false;
@@ -164,7 +164,7 @@ namespace Ixrodor
 				}
 
 				if (othersRunning) { tick = 0; }
-				else if (dispatchingThread > 0) { }
+				else if (dispatchingWorkItems > 0) { }
 				else if (numberOfBlocking > 0) { tick = 0; }
 				else if (numberOfWaiting > 0)
 				{
@@ -361,13 +361,13 @@ namespace Ixrodor
 
 		private static void DispatchingUserWorkItem()
 		{
-			Interlocked.Increment(ref dispatchingThread);
+			Interlocked.Increment(ref dispatchingWorkItems);
 		}
 
 		private static void DispatchedUserWorkItem()
 		{
 			RegisterSelfThread();
-			Interlocked.Decrement(ref dispatchingThread);
+			Interlocked.Decrement(ref dispatchingWorkItems);
 		}
 
 		#endregion
