@@ -46,11 +46,11 @@ namespace Ixrodor {
 				return true;
 			if ((object)obj1 == null || (object)obj2 == null)
 				return false;
-			// Only the low 8 bits of Type are compared, so flags above them do not affect
+			// Only the ESSENTIAL_MASK bits of Type are compared, so flags above them do not affect
 			// equality.
 			return
 				obj1.Number == obj2.Number &&
-				((int)obj1.Type & 0xFF) == ((int)obj2.Type & 0xFF) &&
+				(obj1.Type & CommentType.ESSENTIAL_MASK) == (obj2.Type & CommentType.ESSENTIAL_MASK) &&
 				Utility.AreEqual (obj1.Body, obj2.Body) &&
 				Utility.AreEqual (obj1.Data, obj2.Data);
 		}
