@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Ixrodor
 {
@@ -38,7 +37,7 @@ namespace Ixrodor
 
         public IEnumerator<ArticleInfo> GetEnumerator()
         {
-            return ((IEnumerable<ArticleInfo>)list).AsEnumerable<ArticleInfo>().GetEnumerator();
+            return ((IEnumerable<ArticleInfo>)list).GetEnumerator();
         }
 
         IEnumerator IEnumerable.GetEnumerator()

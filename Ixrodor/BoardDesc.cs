@@ -60,7 +60,7 @@ namespace Ixrodor
         /// Null URL marks the invalid key; Name and ToString must check IsInvaild before using
         /// PermanentUrl.
         /// </summary>
-        public static readonly ArticleKey Invalid = new ArticleKey((Uri)null);
+        public static readonly ArticleKey Invalid = new ArticleKey(null);
 
         public static ArticleKey Parse(string url)
         {

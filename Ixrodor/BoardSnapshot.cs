@@ -18,7 +18,7 @@ namespace Ixrodor
             if (menu.HasResponse)
             {
                 // Copies the entries so the snapshot keeps its own array.
-                this.list = menu.AsEnumerable<ArticleInfo>().ToArray();
+                this.list = menu.ToArray();
             }
         }
 
