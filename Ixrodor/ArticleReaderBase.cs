@@ -20,8 +20,6 @@ namespace Ixrodor
                     var e = error as WebException;
                     if (e != null)
                     {
-                        var response = e.Response;
-
                         switch (e.Status)
                         {
                             // Timeouts are reported as TimeoutException with the web error as
@@ -35,7 +33,7 @@ namespace Ixrodor
 
                         // Other HTTP failures are only logged; the original error is passed on
                         // unchanged below.
-                        var resp = response as HttpWebResponse;
+                        var resp = e.Response as HttpWebResponse;
                         if (resp != null)
                         {
                             Console.WriteLine("[HTTP] {0}: {1} {2}", e.Status, (int)resp.StatusCode, resp.StatusDescription);
